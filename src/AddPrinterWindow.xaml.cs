@@ -13,7 +13,7 @@ namespace QuadeTec
 {
     public partial class AddPrinterWindow : Window
     {
-        private const string RootDir = @"C:\RD";
+        private const string RootDir = @"C:\XR";
         private string _pendingExePath; // Caminho do EXE a executar após confirmação
 
         public AddPrinterWindow()
