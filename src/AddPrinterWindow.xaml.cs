@@ -386,10 +386,10 @@ namespace QuadeTec
                                 printerName,
                                 false
                             );
-                            // The elevated call can return without the driver being present, for
-                            // example when the user declines the UAC prompt, so the queue is only
-                            // attempted when the driver can now be found. Errors here are
-                            // swallowed and the run still reports success.
+                            // A declined UAC prompt or a failed elevated install throws above, so
+                            // the failure is shown. The queue is only attempted when the driver can
+                            // now be found; its errors are swallowed, since the elevated process
+                            // has already created the queue.
                             if (PrinterInstaller.IsDriverInstalled(selectedModel))
                             {
                                 // Driver installed via UAC

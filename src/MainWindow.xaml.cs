@@ -928,8 +928,8 @@ namespace QuadeTec
                 response.EnsureSuccessStatusCode();
                 string content = await response.Content.ReadAsStringAsync();
                 // Splits the report page at each data-item div. The first piece is the text before
-                // the first item.
-                var dataItems = content.Split(new[] { "<div class=\"data-item\">" }, StringSplitOptions.None);
+                // the first item, so it is skipped.
+                var dataItems = content.Split(new[] { "<div class=\"data-item\">" }, StringSplitOptions.None).Skip(1);
                 // Case-insensitive substring match, so a partial asset number can match. The first
                 // matching piece decides the result.
                 foreach (var itemHtml in dataItems.Where(r => r.ToLowerInvariant().Contains(searchTerm.ToLowerInvariant())))
@@ -1020,9 +1020,10 @@ namespace QuadeTec
             }
         }
         /// <summary>
-        /// Enter in these boxes runs the same handler as the matching button.
+        /// Enter in these boxes runs the same handler as the matching button, and only while that
+        /// button is enabled.
         /// </summary>
-        private void Login_KeyDown(object sender, KeyEventArgs e) { if (e.Key == Key.Enter) EntrarButton_Click(sender, e); }
+        private void Login_KeyDown(object sender, KeyEventArgs e) { if (e.Key == Key.Enter && EntrarButton.IsEnabled) EntrarButton_Click(sender, e); }
         private void ModelosTextBox_KeyDown(object sender, KeyEventArgs e) { if (e.Key == Key.Enter) BaixarDriveButton_Click(sender, e); }
         private void PatrimonioTextBox_KeyDown(object sender, KeyEventArgs e) { if (e.Key == Key.Enter) VerificarKTIButton_Click(sender, e); }
 

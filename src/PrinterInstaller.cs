@@ -187,7 +187,7 @@ namespace QuadeTec
         /// <summary>
         /// Runs this same program as administrator with the six values; App's startup does the
         /// install in that process and returns the Windows error code as its exit code. A declined
-        /// UAC prompt returns without error.
+        /// UAC prompt throws too, since nothing was installed.
         /// </summary>
         public static void InstallPrinterElevated(string? host, string portName, string infPath, string model, string printerName, bool setDefault)
         {
@@ -209,7 +209,8 @@ namespace QuadeTec
             }
             catch (Win32Exception ex) when (ex.NativeErrorCode == ERROR_CANCELLED)
             {
-                // O usuário recusou o UAC.
+                // O usuário recusou o UAC: nada foi instalado.
+                throw new Win32Exception(ERROR_CANCELLED, "Autorizacao do administrador recusada.");
             }
         }
 
