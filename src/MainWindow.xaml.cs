@@ -184,18 +184,15 @@ namespace QuadeTec
 
         private async void BaixarDriveButton_Click(object sender, RoutedEventArgs e)
         {
-            var cfg = new
+            string? baseUrl = SourceComboBox.SelectedIndex switch
             {
-                baseUrl = SourceComboBox.SelectedIndex switch
-                {
-                    0 => "https://arquivos.example/XR/tecnico/0_Drivers/",
-                    1 => "https://arquivos.example/XR/tecnico/Pendrive-Privado/",
-                    2 => "https://arquivos.example/XR/Pendrive-Publico/",
-                    _ => null
-                }
+                0 => "https://arquivos.example/XR/tecnico/0_Drivers/",
+                1 => "https://arquivos.example/XR/tecnico/Pendrive-Privado/",
+                2 => "https://arquivos.example/XR/Pendrive-Publico/",
+                _ => null
             };
 
-            if (cfg.baseUrl == null)
+            if (baseUrl == null)
             {
                 MessageBox.Show("Por favor, selecione um diretorio valido.", "Erro", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -214,7 +211,7 @@ namespace QuadeTec
             ProgressPanel.Children.Clear();
             // Both models download at the same time. Controls stay disabled until both finish,
             // whether they succeed or fail.
-            await Task.WhenAll(modelList.Select(modelo => DownloadAndProcessModelAsync(modelo, cfg.baseUrl)));
+            await Task.WhenAll(modelList.Select(modelo => DownloadAndProcessModelAsync(modelo, baseUrl)));
             SetControlsEnabled(true);
             Dispatcher.BeginInvoke(new Action(() => ModelosTextBox.Focus()), System.Windows.Threading.DispatcherPriority.Input);
         }
